@@ -1,0 +1,7 @@
+using System;
+
+namespace Tellera.Exceptions {
+    public class TelleraInvalidParameterException : Exception {
+        public TelleraInvalidParameterException(string message) : base(message) { }
+    }
+}
