@@ -312,11 +312,11 @@ namespace Tellera.Comms.ADM
 			string[] ipb = ipAddress.Split(new char[] {'.'});
 			if(ipb.Length != 4) throw new ArgumentException("IP-Address must be in the form x.x.x.x");
             // Leading zeros are stripped so padded octets such as 010 parse as decimal; an
-            // all-zero octet becomes empty and makes parsing fail.
-            string s = (ipb[0].TrimStart(new char[] {Zero})+"."+
-                        ipb[1].TrimStart(new char[] {Zero})+"."+
-                        ipb[2].TrimStart(new char[] {Zero})+"."+
-                        ipb[3].TrimStart(new char[] {Zero}));
+            // all-zero octet keeps one zero.
+            string s = (ipb[0].TrimStart(new char[] {Zero}).PadLeft(1, Zero)+"."+
+                        ipb[1].TrimStart(new char[] {Zero}).PadLeft(1, Zero)+"."+
+                        ipb[2].TrimStart(new char[] {Zero}).PadLeft(1, Zero)+"."+
+                        ipb[3].TrimStart(new char[] {Zero}).PadLeft(1, Zero));
 			IPAddress ip = IPAddress.Parse(s);
 			return ip;
 		}
