@@ -137,7 +137,7 @@ namespace Tellera.Comms.ADM
         {
             try
             {
-                readThread.Abort();
+                readThread.Interrupt();
                 connected = false;
                 while (readThread != null && readThread.IsAlive)
                     Thread.Sleep(10);
@@ -284,7 +284,7 @@ namespace Tellera.Comms.ADM
                         else
                             Receive(buffer[0]);
                     }
-                    catch (ThreadAbortException)
+                    catch (ThreadInterruptedException)
                     {
                         return;
                     }
@@ -712,6 +712,9 @@ namespace Tellera.Comms.ADM
             pca32Next[35] = power32[0];
             src.AddRecord(OldSRecord.SRecord.Type.S2, pca32Next, (UInt32)((UInt16)pca32NextAdd));
             src.AddRecord(OldSRecord.SRecord.Type.S9, Encoding.ASCII.GetBytes("Hello"), 0);
+            Stream stream = GetDownloadStream();
+            src.Write(stream);
+            stream.Close();
         }
 
 
