@@ -26,9 +26,13 @@ namespace Tellera.Comms {
 
         public void Open() {
             SerialPort p = new SerialPort(string.Format(PortNameFormat, PortNum), BaudRate,
-                (System.IO.Ports.Parity)Parity, ByteSize, stopBits[StopBits]);
+                System.IO.Ports.Parity.None, ByteSize, stopBits[StopBits]);
             p.ReadTimeout = ReadTimeout;
             p.Open();
+            // A pseudo-terminal has no parity bit and refuses one: it stays without.
+            try {
+                p.Parity = (System.IO.Ports.Parity)Parity;
+            } catch (ArgumentException) { }
             port = p;
         }
 
