@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Tellera.Comms;
+using Tellera.Comms.ADM;
+
+namespace Tellera.Tests {
+    /// <summary>
+    /// A pseudo-terminal pair made by socat: the frame stand-in on one end, CommPort's com0 on
+    /// the other.
+    /// </summary>
+    public class FrameFixture : IDisposable {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "adm-" + Guid.NewGuid().ToString("N"));
+        public readonly BlockingCollection<ADMPacket> Received = new BlockingCollection<ADMPacket>();
+        public readonly BlockingCollection<string> Downloads = new BlockingCollection<string>();
+        private readonly Process socat;
+        private CancellationTokenSource stop;
+        private Task running;
+
+        public FrameFixture() {
+            Directory.CreateDirectory(Dir);
+            socat = Process.Start("socat", "pty,raw,echo=0,link=" + Dir + "/ttyS0 pty,raw,echo=0,link=" + Dir + "/frame");
+            for (int i = 0; i < 50 && !(File.Exists(Dir + "/ttyS0") && File.Exists(Dir + "/frame")); i++)
+                Thread.Sleep(100);
+            CommPort.PortNameFormat = Dir + "/ttyS{0}";
+            StartFrame();
+        }
+
+        public void StartFrame() {
+            Stubs.Frame frame = new Stubs.Frame(Dir + "/frame");
+            frame.Received += Received.Add;
+            frame.Downloaded += Downloads.Add;
+            stop = new CancellationTokenSource();
+            running = Task.Run(() => frame.Run(stop.Token));
+        }
+
+        public void StopFrame() {
+            stop.Cancel();
+            running.Wait();
+        }
+
+        /// <summary>
+        /// Waits for the frame to receive a packet of that type, passing over others.
+        /// </summary>
+        public ADMPacket Expect(ADMPacket.Type type) {
+            DateTime end = DateTime.Now.AddSeconds(5);
+            ADMPacket packet;
+            while (Received.TryTake(out packet, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+                if (packet.PacketType == type) return packet;
+            throw new TimeoutException("the frame received no " + type);
+        }
+
+        public void Dispose() {
+            StopFrame();
+            socat.Kill();
+            socat.WaitForExit();
+            Directory.Delete(Dir, true);
+        }
+    }
+}
