@@ -82,12 +82,13 @@ namespace Tellera.Comms.ADM {
         }
 
         /// <summary>
-        /// A write-only stream that hands on what is written in blocks of a fixed size; the
-        /// last, shorter block goes out through WriteLast.
+        /// A write-only stream that hands on what is written in blocks of a fixed size; on
+        /// Close the last, shorter block goes out, then Finish ends the download.
         /// </summary>
         public abstract class DownloadStream : Stream {
             private readonly byte[] block;
             private int filled;
+            private bool closed;
 
             protected DownloadStream(int blockSize) {
                 block = new byte[blockSize];
@@ -95,9 +96,20 @@ namespace Tellera.Comms.ADM {
 
             protected abstract void WriteBlock(byte[] data, int count);
 
-            protected void WriteLast() {
+            protected abstract void Finish();
+
+            private void WriteLast() {
                 if (filled > 0) WriteBlock(block, filled);
                 filled = 0;
+            }
+
+            protected override void Dispose(bool disposing) {
+                if (!closed) {
+                    closed = true;
+                    WriteLast();
+                    Finish();
+                }
+                base.Dispose(disposing);
             }
 
             public override void Write(byte[] buffer, int offset, int count) {

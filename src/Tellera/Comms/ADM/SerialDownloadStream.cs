@@ -17,7 +17,6 @@ namespace Tellera.Comms.ADM {
         private readonly CommPort port;
         private readonly DateTime start = DateTime.Now;
         private int sent;
-        private bool closed;
 
         public SerialDownloadStream(SerialADM adm, CommPort port) : base(BLOCKSIZE) {
             this.adm = adm;
@@ -43,15 +42,10 @@ namespace Tellera.Comms.ADM {
                 Thread.Sleep(10);
         }
 
-        protected override void Dispose(bool disposing) {
-            if (!closed) {
-                closed = true;
-                WriteLast();
-                SendAndWait(new byte[] { EOT });
-                adm.FinishedDownload(adm.AckCount >= sent ? DownloadResult.Success : DownloadResult.Failure,
-                    DateTime.Now - start);
-            }
-            base.Dispose(disposing);
+        protected override void Finish() {
+            SendAndWait(new byte[] { EOT });
+            adm.FinishedDownload(adm.AckCount >= sent ? DownloadResult.Success : DownloadResult.Failure,
+                DateTime.Now - start);
         }
     }
 }

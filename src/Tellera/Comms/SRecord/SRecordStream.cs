@@ -11,7 +11,6 @@ namespace Tellera.Comms.SRecord {
     public class SRecordStream : ADMConnection.DownloadStream {
         private readonly System.IO.Stream inner;
         private UInt32 address;
-        private bool closed;
 
         public SRecordStream(System.IO.Stream inner, string tag, int recordSize) : base(recordSize) {
             this.inner = inner;
@@ -25,14 +24,9 @@ namespace Tellera.Comms.SRecord {
             address += (UInt32)count;
         }
 
-        protected override void Dispose(bool disposing) {
-            if (!closed) {
-                closed = true;
-                WriteLast();
-                OldSRecord.SRecord.WriteRecord(inner, OldSRecord.SRecord.Type.S9, 0, new byte[0]);
-                inner.Close();
-            }
-            base.Dispose(disposing);
+        protected override void Finish() {
+            OldSRecord.SRecord.WriteRecord(inner, OldSRecord.SRecord.Type.S9, 0, new byte[0]);
+            inner.Close();
         }
     }
 }
