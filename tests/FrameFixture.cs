@@ -16,17 +16,31 @@ namespace Tellera.Tests {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "adm-" + Guid.NewGuid().ToString("N"));
         public readonly BlockingCollection<ADMPacket> Received = new BlockingCollection<ADMPacket>();
         public readonly BlockingCollection<string> Downloads = new BlockingCollection<string>();
-        private readonly Process socat;
+        private Process socat;
         private CancellationTokenSource stop;
         private Task running;
 
         public FrameFixture() {
             Directory.CreateDirectory(Dir);
+            StartLink();
+            CommPort.PortNameFormat = Dir + "/ttyS{0}";
+            StartFrame();
+        }
+
+        public void StartLink() {
             socat = Process.Start("socat", "pty,raw,echo=0,link=" + Dir + "/ttyS0 pty,raw,echo=0,link=" + Dir + "/frame");
             for (int i = 0; i < 50 && !(File.Exists(Dir + "/ttyS0") && File.Exists(Dir + "/frame")); i++)
                 Thread.Sleep(100);
-            CommPort.PortNameFormat = Dir + "/ttyS{0}";
-            StartFrame();
+        }
+
+        /// <summary>
+        /// Ends socat, which takes both pseudo-terminals with it, and removes their links.
+        /// </summary>
+        public void StopLink() {
+            socat.Kill();
+            socat.WaitForExit();
+            File.Delete(Dir + "/ttyS0");
+            File.Delete(Dir + "/frame");
         }
 
         public void StartFrame() {
@@ -55,8 +69,7 @@ namespace Tellera.Tests {
 
         public void Dispose() {
             StopFrame();
-            socat.Kill();
-            socat.WaitForExit();
+            StopLink();
             Directory.Delete(Dir, true);
         }
     }

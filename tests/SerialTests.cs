@@ -152,14 +152,20 @@ namespace Tellera.Tests {
 
         [Fact]
         public void SilentFrameIsLost() {
-            SerialADM adm = Connect();
-            frame.StopFrame();
-            try {
-                AssertConnectionChange(false);
-                Assert.False(adm.Connected);
-            } finally {
-                frame.StartFrame();
-                adm.Close();
+            // Silent for 8 s, then a port that fails and cannot be opened again.
+            foreach (bool portFails in new[] { false, true }) {
+                while (changes.TryTake(out _)) { }
+                SerialADM adm = Connect();
+                frame.StopFrame();
+                if (portFails) frame.StopLink();
+                try {
+                    AssertConnectionChange(false);
+                    Assert.False(adm.Connected);
+                } finally {
+                    if (portFails) frame.StartLink();
+                    frame.StartFrame();
+                    adm.Close();
+                }
             }
         }
     }

@@ -302,6 +302,12 @@ namespace Tellera.Comms.ADM
                         {
                             BackEnd.LogError("Comm Port not available...");
                             BackEnd.LogError(ce);
+                            downloading = false;
+                            if (connected)
+                            {
+                                connected = false;
+                                ConnectionStateChanged(connected);
+                            }
                             return;
                         }
                     }
