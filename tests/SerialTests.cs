@@ -118,23 +118,27 @@ namespace Tellera.Tests {
             using (BinaryWriter pca = new BinaryWriter(File.Create(name + ".pca")))
                 for (uint slot = 0; slot < 32; slot++) pca.Write(slot * 0x40);
             File.WriteAllBytes(name + ".ADD", new byte[] { 0, 1, 0, 2 });
-            for (int slot = 0; slot < 32; slot++) {
-                byte[] words = new byte[slot == 27 ? 40 : 2];
-                words[1] = (byte)slot;
-                File.WriteAllBytes(name + "." + (Slot)slot, words);
-            }
             SerialADM adm = Connect();
             try {
-                AfterAlive();
-                adm.Download(name);
-                Assert.True(frame.Downloads.TryTake(out string text, 5000));
-                string[] lines = Lines(text);
-                Assert.Equal(35, lines.Length);
-                Assert.Equal("S00600004844521B", lines[0]);
-                // Slot 27 comes last, at its offset, with the sum of all words (3 + 0 + 1 + ... + 31) at bytes 32-35.
-                Assert.StartsWith("S22C0006C0", lines[^2]);
-                Assert.Equal(new byte[] { 0, 0, 0x01, 0xF3 }, Convert.FromHexString(lines[^2][10..^2])[32..36]);
-                AssertBroadcast("Download Success");
+                // Slot 27 in two records, its second after slot 26's, then shorter than the sum's place.
+                foreach ((int size, string first) in new[] { (120, "S2680006C0"), (20, "S2280006C0") }) {
+                    for (int slot = 0; slot < 32; slot++) {
+                        byte[] words = new byte[slot == 27 ? size : 2];
+                        words[1] = (byte)slot;
+                        File.WriteAllBytes(name + "." + (Slot)slot, words);
+                    }
+                    AfterAlive();
+                    adm.Download(name);
+                    Assert.True(frame.Downloads.TryTake(out string text, 5000));
+                    string[] lines = Lines(text);
+                    Assert.Equal(size > 100 ? 36 : 35, lines.Length);
+                    Assert.Equal("S00600004844521B", lines[0]);
+                    if (size > 100) Assert.StartsWith("S218000724", lines[29]);
+                    // Slot 27's first record comes last, at its offset, with the sum of all words (3 + 0 + 1 + ... + 31) at bytes 32-35.
+                    Assert.StartsWith(first, lines[^2]);
+                    Assert.Equal(new byte[] { 0, 0, 0x01, 0xF3 }, Convert.FromHexString(lines[^2][10..^2])[32..36]);
+                    AssertBroadcast("Download Success");
+                }
             } finally {
                 adm.Close();
             }

@@ -675,6 +675,8 @@ namespace Tellera.Comms.ADM
                     int pos = 0;
                     OldSRecord.SRecord.ConvertNumberInto(vOffsetNext, OldSRecord.SRecord.FieldSize.ADDRESS, OffsetNext, ref pos);
                 }
+                if (slotIndex == 27)
+                    pca32NextAdd = vOffsetNext;
                 FileStream pd = File.OpenRead(path + tag);
                 if (pd != null)
                 {
@@ -695,10 +697,9 @@ namespace Tellera.Comms.ADM
                             val16 |= pdNext[words * 2 + 1];
                             pcaSum += val16;
                         }
-                        if (slotIndex == 27)
+                        if (slotIndex == 27 && pca32Next == null)
                         {
                             pca32Next = pdNext;
-                            pca32NextAdd = vOffsetNext;
                         }
                         else
                         {
@@ -711,6 +712,8 @@ namespace Tellera.Comms.ADM
                 }
             }
             pcaReader.Close();
+            if (pca32Next == null || pca32Next.Length < 36)
+                Array.Resize(ref pca32Next, 36);
             byte[] power32 = BitConverter.GetBytes(powerSum);
             pca32Next[32] = power32[3];
             pca32Next[33] = power32[2];
