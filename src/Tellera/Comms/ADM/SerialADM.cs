@@ -373,7 +373,10 @@ namespace Tellera.Comms.ADM
                     nBytesReceived = nBytesProcessed;
                     ADMPacket RecvPacket = ExpandPacket(pBuffer, nBytesReceived);
                     if (RecvPacket == null)
+                    {
+                        Flush();
                         return;
+                    }
                     lastAckTime  = DateTime.Now;
                     switch (RecvPacket.PacketType)
                     {
@@ -655,7 +658,7 @@ namespace Tellera.Comms.ADM
         private void SendThread()
         {
             OldSRecord.SRecord src = new OldSRecord.SRecord("HDR");
-            FileStream fs = File.OpenRead(path + "pca");
+            using FileStream fs = File.OpenRead(path + "pca");
             BinaryReader pcaReader = new BinaryReader(fs);
             // Read the defaults
             UInt64 powerSum = 0;
@@ -677,7 +680,7 @@ namespace Tellera.Comms.ADM
                 }
                 if (slotIndex == 27)
                     pca32NextAdd = vOffsetNext;
-                FileStream pd = File.OpenRead(path + tag);
+                using FileStream pd = File.OpenRead(path + tag);
                 if (pd != null)
                 {
                     BinaryReader pdReader = new BinaryReader(pd);
@@ -703,7 +706,7 @@ namespace Tellera.Comms.ADM
                         }
                         else
                         {
-                            src.AddRecord(OldSRecord.SRecord.Type.S2, pdNext, (UInt32)((UInt16)(vOffsetNext + vOffset)));
+                            src.AddRecord(OldSRecord.SRecord.Type.S2, pdNext, vOffsetNext + vOffset);
                         }
                         vOffset += (UInt16)pdNext.Length;
                     }
@@ -719,7 +722,7 @@ namespace Tellera.Comms.ADM
             pca32Next[33] = power32[2];
             pca32Next[34] = power32[1];
             pca32Next[35] = power32[0];
-            src.AddRecord(OldSRecord.SRecord.Type.S2, pca32Next, (UInt32)((UInt16)pca32NextAdd));
+            src.AddRecord(OldSRecord.SRecord.Type.S2, pca32Next, pca32NextAdd);
             src.AddRecord(OldSRecord.SRecord.Type.S9, Encoding.ASCII.GetBytes("Hello"), 0);
             Stream stream = GetDownloadStream();
             src.Write(stream);
