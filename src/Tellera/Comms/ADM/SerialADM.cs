@@ -540,7 +540,6 @@ namespace Tellera.Comms.ADM
             }
             catch
             {
-                Flush();
                 return null;
             }
         }
