@@ -79,9 +79,9 @@ namespace Tellera.Comms.ADM
         {
             PacketLength        = 100;
             HeaderLength        = 100;
-            DestinationAddress  = (IPAddress.Broadcast).ToString();
+            DestinationAddress  = IPAddress.Broadcast.ToString();
             DestinationCID      = destCid;
-            SourceAddress       = IpToString(source).ToString();
+            SourceAddress       = IpToString(source);
             SourceCID           = srcCid;
             SequenceNumber      = 0;
             AckNumber           = 0;
@@ -98,7 +98,7 @@ namespace Tellera.Comms.ADM
                 if(stream.Length < 100)
                     throw new ADMException("Packet too short - expected at least 100 bytes, got " + stream.Length);
 
-                XCode               = (byte)stream[(int)Field.XCode];
+                XCode               = stream[(int)Field.XCode];
                 // Fields are fixed-width ASCII decimal; a field that does not parse reads as 0
                 // instead of throwing.
                 CheckSum            = (ushort)fatol(stream, (int)Field.CheckSum, 5);
@@ -123,7 +123,7 @@ namespace Tellera.Comms.ADM
                 SequenceNumber      = fatol(stream, (int)Field.SequenceNumber,  6);
                 AckNumber           = fatol(stream, (int)Field.AckNumber,       6);
                 ProtocolVersion     = (byte)fatol(stream, (int)Field.ProtocolVersion, 2);
-                PacketType          = (Type)(byte)fatol(stream, (int)Field.PacketType, 2);
+                PacketType          = (Type)fatol(stream, (int)Field.PacketType, 2);
                 // Whatever follows the 100-byte header is payload, so a packet of exactly 100
                 // bytes gives an empty array.
                 PacketData          = Extract(stream, 100, stream.Length-100);
@@ -143,14 +143,14 @@ namespace Tellera.Comms.ADM
 
                 buffer[(int)Field.XCode] = XCode;
                 ltofa(buffer, (uint)PacketLength, (int)Field.PacketLength, 4);
-                ltofa(buffer, (ushort)HeaderLength, (int)Field.HeaderLength, 3);
+                ltofa(buffer, HeaderLength, (int)Field.HeaderLength, 3);
                 atofa(buffer, DestinationAddress, (int)Field.Destination, 15);
                 ltofa(buffer, DestinationCID, (int)Field.DestinationNode, 4);
                 atofa(buffer, SourceAddress, (int)Field.Source, 15);
                 ltofa(buffer, SourceCID, (int)Field.SourceNode, 4);
                 ltofa(buffer, SequenceNumber, (int)Field.SequenceNumber, 6);
                 ltofa(buffer, AckNumber, (int)Field.AckNumber, 6);
-                ltofa(buffer, (byte)ProtocolVersion, (int)Field.ProtocolVersion, 2);
+                ltofa(buffer, ProtocolVersion, (int)Field.ProtocolVersion, 2);
                 ltofa(buffer, (byte)PacketType, (int)Field.PacketType, 2);
                 if (PacketData != null)
                     PacketData.CopyTo(buffer, 100);
@@ -257,7 +257,7 @@ namespace Tellera.Comms.ADM
 						{					// if four or more are found
 							// Runs are capped at 250 so the count byte never collides with the
 							// markers; eight 0x30 bytes become 252, 8, 0x30.
-							int n = (byte)Math.Min(len-idx, 250);
+							int n = Math.Min(len-idx, 250);
 							byte i = 4;
 							byte ch = buffer[idx];		// collapse repeated Xs
 							idx += 4;

@@ -17,7 +17,7 @@ namespace Tellera.Comms.ADM {
     /// </summary>
     internal class ChecksumFailException : ADMException {
         public ChecksumFailException(ushort CalcCheckSum, ushort CheckSum) 
-            : base("Comms Checksum Failed - expected " + Convert.ToString((int)CalcCheckSum,16) + " got " + Convert.ToString((int)CheckSum,16))
+            : base("Comms Checksum Failed - expected " + Convert.ToString(CalcCheckSum,16) + " got " + Convert.ToString(CheckSum,16))
         { }
     }
 }
