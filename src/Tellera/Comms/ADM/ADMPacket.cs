@@ -209,9 +209,6 @@ namespace Tellera.Comms.ADM
 		{
 			ushort usChecksum = 0;
 
-			if (nLength != buffer.Length)
-				usChecksum = 0;
-
 			if (nLength > buffer.Length)    /* Check in range */
 				return(0);
 
@@ -261,7 +258,7 @@ namespace Tellera.Comms.ADM
 							byte i = 4;
 							byte ch = buffer[idx];		// collapse repeated Xs
 							idx += 4;
-							while(i < n && buffer[idx] == ch && i < n) {i++; idx++;}
+							while(i < n && buffer[idx] == ch) {i++; idx++;}
 							al.Add((byte)252);
 							al.Add(i);					// repeat count
 							al.Add(ch);
