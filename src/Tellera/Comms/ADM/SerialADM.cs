@@ -337,9 +337,7 @@ namespace Tellera.Comms.ADM
                 Flush();
             pBuffer[nSize] = singleByte;
 
-           
-            int nBytesReceived = 1;
-            nSize  += nBytesReceived;
+            nSize++;
 
             if (nSize  == 0)
                 return;
@@ -370,8 +368,7 @@ namespace Tellera.Comms.ADM
                     nBytesProcessed++;
                     // Copy all the data up to and including this 0xFD into
                     // a ByteArray and call ExpandPacket().
-                    nBytesReceived = nBytesProcessed;
-                    ADMPacket RecvPacket = ExpandPacket(pBuffer, nBytesReceived);
+                    ADMPacket RecvPacket = ExpandPacket(pBuffer, nBytesProcessed);
                     if (RecvPacket == null)
                     {
                         Flush();
@@ -516,7 +513,7 @@ namespace Tellera.Comms.ADM
                         }
                         break;
                     case 0xFB:
-                        PacketData.Add(((byte)0x10));
+                        PacketData.Add((byte)0x10);
                         TotalCount++;
                         Dest++;
                         break;
