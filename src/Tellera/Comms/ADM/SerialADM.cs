@@ -648,10 +648,10 @@ namespace Tellera.Comms.ADM
         public void Download(string File)
         {
             path = File + ".";
-            SendThread();
+            SendConfiguration();
         }
 
-        private void SendThread()
+        private void SendConfiguration()
         {
             OldSRecord.SRecord src = new OldSRecord.SRecord("HDR");
             using FileStream fs = File.OpenRead(path + "pca");
